@@ -15,6 +15,8 @@ static class Helper {
         return path;
     }
 
+    internal static string Base64(string text) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text));
+
     internal static (int Code, string Output) Run(string desktop, string input, params string[] args) {
         return Start(desktop, input, "", args);
     }

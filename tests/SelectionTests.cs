@@ -9,8 +9,6 @@ using Xunit;
 public class SelectionTests {
     static readonly string Pid = Environment.ProcessId.ToString();
 
-    static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-
     static string Hash(string value) => Convert.ToHexString(SHA256.HashData(Encoding.ASCII.GetBytes(value))).ToLowerInvariant();
 
     /// <summary>
@@ -24,7 +22,7 @@ public class SelectionTests {
 
     [Fact]
     public void CaptureReadsTheSelectionOfAnOrdinaryEdit() {
-        Assert.Equal((0, $"selection {Base64("world")} {Hash("42,1")}\n"),
+        Assert.Equal((0, $"selection {Helper.Base64("world")} {Hash("42,1")}\n"),
             Helper.Run(Field("edit", "Edit", "0", "n", 6, 11, "hello world"), null, "capture", "20", "21", Pid));
         Assert.Equal((0, "empty\n"), Helper.Run(Field("edit", "Edit", "0", "n", 6, 6, "hello world"), null, "capture", "20", "21", Pid));
         Assert.Equal((0, "unavailable\n"), Helper.Run(Field("edit", "Edit", "0x20", "n", 6, 11, "hello world"), null, "capture", "20", "21", Pid));
@@ -36,10 +34,10 @@ public class SelectionTests {
         var stamp = "insert " + Hash(Hash("42,1") + ":insert:5:5");
         Assert.Equal((0, stamp + "\n"), Helper.Run(desktop, null, "target", "20", "21", Pid));
         var insert = new[] { "insert", "20", "21", Pid, "1" }.Concat(stamp.Split(' ')).ToArray();
-        Assert.Equal((0, "inserted\n"), Helper.Run(desktop, Base64(" world"), insert));
+        Assert.Equal((0, "inserted\n"), Helper.Run(desktop, Helper.Base64(" world"), insert));
         Assert.EndsWith("element 21 42.1 edit Edit n 11 11 hello world\n", File.ReadAllText(desktop));
-        Assert.Equal((0, "unavailable\n"), Helper.Run(desktop, Base64("!"), insert));
-        Assert.Equal(2, Helper.Run(desktop, Base64("a\u0007b"), insert).Code);
+        Assert.Equal((0, "unavailable\n"), Helper.Run(desktop, Helper.Base64("!"), insert));
+        Assert.Equal(2, Helper.Run(desktop, Helper.Base64("a\u0007b"), insert).Code);
         Assert.EndsWith("hello world\n", File.ReadAllText(desktop));
     }
 
@@ -48,7 +46,7 @@ public class SelectionTests {
         var desktop = Field("document", "Chrome_RenderWidgetHostHWND", "0", "v", 1, 3, "xyzw");
         var stamp = "replace " + Hash(Hash("42,1") + ":replace:1:3");
         Assert.Equal((0, stamp + "\n"), Helper.Run(desktop, null, "target", "20", "21", Pid));
-        Assert.Equal((0, "inserted\n"), Helper.Run(desktop, Base64("A\r\nB"), new[] { "insert", "20", "21", Pid, "1" }.Concat(stamp.Split(' ')).ToArray()));
+        Assert.Equal((0, "inserted\n"), Helper.Run(desktop, Helper.Base64("A\r\nB"), new[] { "insert", "20", "21", Pid, "1" }.Concat(stamp.Split(' ')).ToArray()));
         Assert.EndsWith(" 4 4 xA\\nBw\n", File.ReadAllText(desktop));
     }
 
@@ -67,7 +65,7 @@ public class SelectionTests {
                 var pid = onenote.Id.ToString();
                 var desktop = Helper.Desktop("foreground 30", $"window 30 {pid} Framework::CFrame 31 0 0 0 v Notebook",
                     "child 31 30 OneNote::DocumentCanvas 0", "element 31 7.3 document - - 3 6 ab cde fg");
-                Assert.Equal((0, $"insert {Hash("31:" + Hash("7,3"))}\nselection {Base64("cde")} {Hash("7,3")}\n"),
+                Assert.Equal((0, $"insert {Hash("31:" + Hash("7,3"))}\nselection {Helper.Base64("cde")} {Hash("7,3")}\n"),
                     Helper.Run(desktop, null, "inspect-onenote", "30", "31", pid, "1"));
             } finally {
                 onenote.Kill();

@@ -1,11 +1,8 @@
 using System;
 using System.IO;
-using System.Text;
 using Xunit;
 
 public class WindowTests {
-    static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-
     [Fact]
     public void ListShowsOnlyTheSwitcherWindowsInOrder() {
         var desktop = Helper.Desktop(
@@ -18,7 +15,7 @@ public class WindowTests {
             "window 60 600 Cloaked 0 0 0 0 vc Cloaked",
             "window 70 700 Untitled 0 0 0 0 v ",
             "window 80 800 OwnedApp 0 0 0x40000 10 v Owned app window");
-        Assert.Equal((0, $"window 10 100 {Base64("Ünïcode notes")}\nwindow 20 200 {Base64("Minimised")}\nwindow 80 800 {Base64("Owned app window")}\n"),
+        Assert.Equal((0, $"window 10 100 {Helper.Base64("Ünïcode notes")}\nwindow 20 200 {Helper.Base64("Minimised")}\nwindow 80 800 {Helper.Base64("Owned app window")}\n"),
             Helper.Run(desktop, null, "window-list"));
     }
 
