@@ -87,9 +87,7 @@ sealed class ClipboardWindow : System.Windows.Forms.NativeWindow, IDisposable {
         if (owner == 0) {
             return true;
         }
-        // 0x1000 is PROCESS_QUERY_LIMITED_INFORMATION, the least access that still lets a process
-        // be queried.
-        IntPtr process = Windows.OpenProcess(0x1000, false, owner);
+        IntPtr process = Windows.OpenProcess(Windows.PROCESS_QUERY_LIMITED_INFORMATION, false, owner);
         try {
             if (!Windows.IsOrdinaryProcess(process)) {
                 return false;
