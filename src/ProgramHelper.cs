@@ -150,11 +150,11 @@ static class Program {
             Windows.ListSwitcherWindows();
             return 0;
         }
-        long windowArg;
-        uint process, requestArg;
-        if (args.Length == 4 && args[0] == "window-focus" && long.TryParse(args[1], out windowArg) &&
-            uint.TryParse(args[2], out process) && uint.TryParse(args[3], out requestArg)) {
-            if (Windows.SwitchToWindow(new IntPtr(windowArg), process, requestArg)) {
+        long window;
+        uint process, launcher;
+        if (args.Length == 4 && args[0] == "window-focus" && long.TryParse(args[1], out window) &&
+            uint.TryParse(args[2], out process) && uint.TryParse(args[3], out launcher)) {
+            if (Windows.SwitchToWindow(new IntPtr(window), process, launcher)) {
                 Console.WriteLine("focused");
             }
             return 0;
