@@ -188,7 +188,6 @@ sealed class OneNotePaste : NativeWindow, IDisposable {
         // the clipboard open must belong to the source process, so no other reader gets the text.
         if (message.Msg == RenderFormat && sent && message.WParam.ToInt64() == UnicodeText) {
             uint owner;
-            # pragma warning disable CS0618
             if (source.IsActive() && Windows.GetWindowThreadProcessId(GetOpenClipboardWindow(), out owner) != 0 &&
                 owner == source.Process && pasteText != IntPtr.Zero &&
                 SetClipboardData(UnicodeText, pasteText) != IntPtr.Zero) {
@@ -197,13 +196,11 @@ sealed class OneNotePaste : NativeWindow, IDisposable {
                 // freeing it and stops a second render.
                 pasteText = IntPtr.Zero;
             }
-            # pragma warning restore CS0618
         }
         base.WndProc(ref message);
     }
 
     public void Dispose() {
-    # pragma warning disable CS0618
         // The old contents are restored only while this window still owns the clipboard. Owner is
         // checked again after opening, because ownership can change in between.
         if (Windows.GetClipboardOwner() == Handle && Open()) {
@@ -222,7 +219,6 @@ sealed class OneNotePaste : NativeWindow, IDisposable {
                 CloseClipboard();
             }
         }
-        # pragma warning restore CS0618
         // This frees the snapshots that were not handed back, for example when the clipboard could
         // not be reopened.
         foreach (IntPtr handle in original.Values) {
